@@ -3,35 +3,6 @@ using System;
 namespace Lorretor
 {
 	/// <summary>
-	/// One frame as a native image handle; every property reads from the native side on each
-	/// access, so there is no caching.
-	/// </summary>
-	public interface IImage : IDisposable
-	{
-		IntPtr Handle { get; }
-		Int64 Width { get; }
-		Int64 Height { get; }
-		Int64 OffsetX { get; }
-		Int64 OffsetY { get; }
-		Int64 PaddingX { get; }
-		Int64 PaddingY { get; }
-		PfncFormat PixelFormat { get; }
-		UInt64 FrameID { get; }
-		UInt64 Timestamp { get; }
-		Int64 PayloadSize { get; }
-		bool IsIncomplete { get; }
-		Int64 BytesFilled { get; }
-		/// <summary>
-		/// Raw pointer into native memory, usable only while the image is undisposed.
-		/// </summary>
-		IntPtr Data { get; }
-		bool HasChunckData { get; }
-		GenApi.INode GetChunkNode(string name);
-		T GetChunkNode<T>(string name) where T : GenApi.IValue;
-		IImage Coverter(PfncFormat dest_format);
-	}
-
-	/// <summary>
 	/// Owns one native image handle; a null node factory marks an image made by ImageFactory, which
 	/// has no chunk support.
 	/// </summary>
@@ -111,7 +82,7 @@ namespace Lorretor
 		/// <summary>
 		/// Takes ownership of a native handle produced elsewhere and does no native call itself.
 		/// </summary>
-		internal LorretorImage(IntPtr handle, NodeFactory nodeFactory)
+		internal LorretorImage(IntPtr handle, NodeFactory nodeFactory = null)
 		{
 			_handle = handle;
 			_nodeFactory = nodeFactory;

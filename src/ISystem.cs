@@ -14,9 +14,9 @@ namespace Lorretor
 		/// Each overload asks the native side to enumerate and then reads back its stored result
 		/// list.
 		/// </summary>
-		public List<DeviceInfo> EnumerateDevices(UInt64 timeout);
-		public List<DeviceInfo> EnumerateDevices(List<InterfaceInfo> ItfInfoList, UInt64 timeout);
-		public List<DeviceInfo> EnumerateDevices(InterfaceInfo itfInfo, UInt64 timeout);
+		public List<DeviceInfo> EnumerateDevices(UInt64 timeout = 700);
+		public List<DeviceInfo> EnumerateDevices(List<InterfaceInfo> ItfInfoList, UInt64 timeout = 700);
+		public List<DeviceInfo> EnumerateDevices(InterfaceInfo itfInfo, UInt64 timeout = 700);
 		IDevice CreateDevice(DeviceInfo deviceInfo);
 		INodeMap GetNodeMap();
 		public List<InterfaceInfo> EnumerateInterfaces();
@@ -41,7 +41,7 @@ namespace Lorretor
 		private static extern LorretorError SYS_EnumerateDevicesByInterface(InterfaceInfo itfInfo,UInt64 timeout);
 		
 		[System.Runtime.InteropServices.DllImport("libLorretorApiC.so", EntryPoint = "SYS_EnumerateDevicesByInterfaces")]
-		private static extern LorretorError SYS_EnumerateDevicesByInterfaces(InterfaceInfo[] itfInfo,UInt64 timeout);
+		private static extern LorretorError SYS_EnumerateDevicesByInterfaces(InterfaceInfo[] itfInfo, IntPtr itfCount, UInt64 timeout);
 
 		[System.Runtime.InteropServices.DllImport("libLorretorApiC.so", EntryPoint = "SYS_GetDeviceCount")]
 		private static extern LorretorError SYS_GetDeviceCount(ref IntPtr deviceCount);
@@ -89,7 +89,7 @@ namespace Lorretor
 
 		public List<DeviceInfo> EnumerateDevices(List<InterfaceInfo> itfInfoList, UInt64 timeout)
 		{
-			ErrorHandling.ManageError(SYS_EnumerateDevicesByInterfaces(itfInfoList.ToArray(), timeout));
+			ErrorHandling.ManageError(SYS_EnumerateDevicesByInterfaces(itfInfoList.ToArray(), (IntPtr)itfInfoList.Count, timeout));
 			return GetLastEnumeratedDevices();
 		}
 

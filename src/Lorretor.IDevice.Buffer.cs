@@ -5,6 +5,8 @@ namespace Lorretor
 {
     public interface IImage : IDisposable, ICloneable
     {
+        IntPtr Handle { get; }
+
         // Resolution of the final image after optional partial scan has been applied
         Int64 Width { get;}
         Int64 Height { get;}

@@ -74,7 +74,10 @@ namespace Lorretor
     /// </summary>
     internal delegate void DeviceEventCallbackInterno(IntPtr hDevice, UInt64 eventId, IntPtr pContext);
 
-    public delegate void DeviceEventHandler(IDevice device, UInt64 eventId);
+    /// <summary>
+    /// Native node callback signature; the context comes back as passed at registration.
+    /// </summary>
+    internal delegate void NodeCallbackInterno(IntPtr hNode, IntPtr pContext);
 
     public enum DisplayNotation
     {
@@ -112,17 +115,6 @@ namespace Lorretor
         _UndefinedAccesMode, _CycleDetectAccesMode
     }
 
-    public interface IDefectDetection : IDisposable
-    {
-        void AccumulateDark(IntPtr imageBuffer);
-        void AccumulateGray(IntPtr imageBuffer);
-        void ResetDark();
-        void ResetGray();
-
-        List<DefectivePixel> FindLeaky(UInt64 maxFound, float threshold);
-        List<DefectivePixel> FindHotNCold(UInt64 maxFound, float threshold);
-    }
-    
     public enum InputDirection
     {
         idFrom = 0,
@@ -139,22 +131,6 @@ namespace Lorretor
     }
 
 #pragma warning disable CS0649
-    public interface ISystem : IDisposable {
-        /// <summary>
-        /// Default timeout is 700, in whatever unit the native enumeration uses.
-        /// </summary>
-        List<DeviceInfo> EnumerateDevices(UInt64 timeout = 700); // DeviceInfo es un struct y no puede ser null
-        List<DeviceInfo> EnumerateDevices(List<InterfaceInfo> itfInfoList, UInt64 timeout = 700); // InterfaceInfo es un struct y no puede ser null
-        List<DeviceInfo> EnumerateDevices(InterfaceInfo itfInfo, UInt64 timeout = 700); // InterfaceInfo es un struct y no puede ser null
-        
-        IDevice CreateDevice(DeviceInfo deviceInfo); // DeviceInfo es un struct y no puede ser null
-
-        GenApi.INodeMap GetNodeMap();
-
-        List<InterfaceInfo> EnumerateInterfaces();
-        GenApi.INodeMap GetInterfaceNodeMap(InterfaceInfo itfInfo); // InterfaceInfo es un struct y no puede ser null
-    }
-
     /// <summary>
     /// Shared constants for every DllImport and native string read.
     /// </summary>
@@ -244,6 +220,69 @@ namespace Lorretor
         intfIEnumeration,
         intfIEnumEntry,
         intfIPort
+    }
+
+    public enum Visibility
+    {
+        Beginner,
+        Expert,
+        Guru,
+        Invisible,
+        _UndefinedVisibility
+    }
+
+    public enum Representation
+    {
+        Linear,
+        Logarithmic,
+        Boolean,
+        PureNumber,
+        HexNumber,
+        IPV4Address,
+        MACAddress,
+        _UndefindedRepresentation
+    }
+
+    /// <summary>
+    /// PFNC pixel format codes. Mono32 and Float32 are in PFNC's custom range (high bit set): one
+    /// 32-bit float per pixel, as the polarization results hold them.
+    /// </summary>
+    public enum PfncFormat : uint
+    {
+        InvalidPixelFormat = 0,
+        Mono8 = 0x01080001,
+        Mono16 = 0x01100007,
+        BayerRG8 = 0x01080009,
+        BayerRG16 = 0x0110002F,
+        RGB8 = 0x02180014,
+        Mono32 = 0x81200001,
+        Float32 = 0x81200002
+    }
+
+    public enum PixelDepth
+    {
+        Bpp8 = 8,
+        Bpp16 = 16
+    }
+
+    public enum PolarComponent
+    {
+        P0,
+        P45,
+        P90,
+        P135
+    }
+
+    public enum PolarDemosaicingAlgorithm
+    {
+        /// <summary>
+        /// Each 2x2 polarizer cell gives one pixel: the component is half the raw size.
+        /// </summary>
+        Subsampling,
+        /// <summary>
+        /// Bilinear interpolation between the cells: the component has the raw size.
+        /// </summary>
+        Bilinear
     }
 #pragma warning restore CS0649
 

@@ -73,7 +73,7 @@ namespace Lorretor
 
 		internal static void ManageError(LorretorError error)
 		{
-			if (error != LorretorError.LorretorErrorOk)
+			if (error != LorretorError.LorretorErrorSuccess)
 			{
 				// The size passed to the native message call is Int32.MaxValue, which is larger
 				// than the 1024-character buffer.

@@ -362,4 +362,29 @@ namespace Lorretor {
     }
   }
 
+  [StructLayout(LayoutKind.Sequential)]
+  internal struct PolarComponentsPtr
+  {
+    public IntPtr P0;
+    public IntPtr P45;
+    public IntPtr P90;
+    public IntPtr P135;
+  }
+
+  [StructLayout(LayoutKind.Sequential)]
+  internal struct PolarComponentsColorPtr
+  {
+    public PolarComponentsPtr RedComponents;
+    public PolarComponentsPtr GreenComponents;
+    public PolarComponentsPtr BlueComponents;
+  }
+
+  [StructLayout(LayoutKind.Sequential)]
+  internal struct StokesVectorsPtr
+  {
+    public IntPtr S0;
+    public IntPtr S1;
+    public IntPtr S2;
+  }
+
 }

@@ -313,7 +313,7 @@ namespace Lorretor.GenApi
         private static extern LorretorError NODE_RegisterSet(IntPtr hNode, byte[] data, Int64 length);
 
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
-        private static extern LorretorError NODE_RegisterGet(IntPtr hNode, ref byte[] data, Int64 length);
+        private static extern LorretorError NODE_RegisterGet(IntPtr hNode, byte[] data, Int64 length);
 
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
         private static extern LorretorError NODE_RegisterGetLength(IntPtr hNode, ref Int64 length);
@@ -328,7 +328,7 @@ namespace Lorretor.GenApi
         public List<Byte> GetValue(Int64 length)
         {
             byte[] data = new byte[length];
-            ErrorHandling.ManageError(NODE_RegisterGet(_handle, ref data, length));
+            ErrorHandling.ManageError(NODE_RegisterGet(_handle, data, length));
             return data.ToList<byte>();
         }
 

@@ -118,6 +118,11 @@ namespace Lorretor.GenApi
         /// </summary>
         private Dictionary<NodeChangedEventHandler, IntPtr> _myCallbacks = new Dictionary<NodeChangedEventHandler, IntPtr>();
 
+        /// <summary>
+        /// Held in a static field so the delegate handed to native code stays reachable.
+        /// </summary>
+        private static readonly NodeCallbackInterno nodeChangedCallback = NodeChangedDirector;
+
         internal Node() 
         {
             _handle = IntPtr.Zero;
@@ -279,9 +284,7 @@ namespace Lorretor.GenApi
                 // frees this handle, so it stays allocated.
                 IntPtr pContext = GCHandle.ToIntPtr(GCHandle.Alloc(this));
                 IntPtr NodeCallbackHandle = IntPtr.Zero;
-                // The delegate is created inline and not stored, so nothing in managed code keeps
-                // it alive once this call returns.
-                ErrorHandling.ManageError(NODE_RegisterCallback(_handle, new NodeCallbackInterno(NodeChangedDirector), pContext, ref NodeCallbackHandle));
+                ErrorHandling.ManageError(NODE_RegisterCallback(_handle, nodeChangedCallback, pContext, ref NodeCallbackHandle));
                 // Recorded before the handler is added so remove can look up the native callback
                 // handle.
                 _myCallbacks.Add(value, NodeCallbackHandle);
@@ -333,20 +336,9 @@ namespace Lorretor.GenApi
             IntPtr PropertyCount = IntPtr.Zero;
             ErrorHandling.ManageError(NODE_GetPropertyNamesNum(_handle, ref PropertyCount));
 
-            IntPtr pSize = IntPtr.Zero;
-            // One builder is reused across names and cleared before each call.
-            StringBuilder name = new StringBuilder();
-
-
-
             for (long i = 0; i < PropertyCount.ToInt64(); i++)
             {
-                // A zero size on every call; the builder's length and the size value are what the
-                // native side receives.
-                pSize = IntPtr.Zero;
-                name.Clear();
-                ErrorHandling.ManageError(NODE_GetPropertyNameByIndex(_handle, (int)i, name, ref pSize));
-                ListOfPropertyNames.Add(name.ToString());
+                ListOfPropertyNames.Add(StringUtils.GetString(_handle, (IntPtr h, StringBuilder sb, ref IntPtr size) => NODE_GetPropertyNameByIndex(h, (int)i, sb, ref size)));
             }
 
             return ListOfPropertyNames;
