@@ -13,6 +13,7 @@ namespace Lorretor
 		/// <summary>
 		/// Each overload asks the native side to enumerate and then reads back its stored result
 		/// list.
+		/// Default timeout is 700, in whatever unit the native enumeration uses.
 		/// </summary>
 		public List<DeviceInfo> EnumerateDevices(UInt64 timeout = 700);
 		public List<DeviceInfo> EnumerateDevices(List<InterfaceInfo> ItfInfoList, UInt64 timeout = 700);

@@ -144,6 +144,8 @@ namespace Lorretor.Tests
 			IValue width = map.GetNode("Width").TryGetAs<IValue>();
 			width.FromString("200");
 			Assert.Equal("200", width.ToString());
+			map.InvalidateNodes();
+			Assert.False(width.IsValueCacheValid);
 			Assert.Throws<InvalidCastException>(() => exposure.TryGetAs<IInteger>());
 		}
 

@@ -74,8 +74,8 @@ namespace Lorretor.GenApi
         }
 
         /// <summary>
-        /// The name goes to the native lookup unchanged; an unknown name surfaces as whatever error
-        /// ManageError raises.
+        /// The name goes to the native lookup unchanged; an unknown name gives a zero handle, which
+        /// the factory turns into null.
         /// </summary>
         public INode GetNode(string name)
         {
