@@ -186,9 +186,9 @@ API int32_t IMG_Convert(Image* source, uint32_t format, void** hImage)
     const uint16_t* in16 = (const uint16_t*)source->data;
     uint8_t* out8 = image->data;
     uint16_t* out16 = (uint16_t*)image->data;
-    for (int64_t p = 0; p < w * h; p++) {
-        if (from == format)
-            break;
+    if (from == format)
+        memcpy(image->data, source->data, source->payloadSize());
+    for (int64_t p = 0; from != format && p < w * h; p++) {
         uint16_t v16 = from == Mono16 ? in16[p] : (uint16_t)(in8[p] * 257);   // a mono value, 16 bits
         if (format == Mono16)
             out16[p] = v16;
@@ -207,8 +207,6 @@ API int32_t IMG_Convert(Image* source, uint32_t format, void** hImage)
             out8[3 * p + 2] = in8[y1 * w + x1];
         }
     }
-    if (from == format)
-        memcpy(image->data, source->data, source->payloadSize());
     *hImage = image;
     return OK;
 }

@@ -24,6 +24,15 @@ int32_t copyText(const std::string& text, char* buf, size_t* pSize);
 #define CHECK(cond, code, msg) do { if (!(cond)) return fail(code, msg); } while (0)
 #define CHECK_ARG(p) CHECK(p, INVALID_ARGUMENT, std::string(__func__) + ": null argument")
 
+// Hands out one entry of a list, or fails with the out-of-range code.
+template <typename T, typename U> int32_t fromList(const std::vector<T>& list, int64_t index, U* out, const char* what)
+{
+    CHECK_ARG(out);
+    CHECK(index >= 0 && index < (int64_t)list.size(), OUT_OF_RANGE, std::string(what) + ": index " + std::to_string(index) + " is out of range");
+    *out = list[index];
+    return OK;
+}
+
 struct InterfaceInfo {
     char Id[1024];
     char DisplayName[1024];
@@ -57,7 +66,7 @@ struct NodeMap;
 typedef void (*NodeCallback)(void* hNode, void* context);
 
 struct Node {
-    std::string name, displayName, toolTip, description, unit, eventId;
+    std::string name, displayName, toolTip, description, unit;
     int32_t type = intfIInteger;
     int32_t access = RW, imposedAccess = -1;
     int32_t visibility = 0, imposedVisibility = -1;

@@ -104,18 +104,10 @@ API int32_t DD_FindHotNCold(DefectDetection* d, uint64_t maxFound, float thresho
     return OK;
 }
 
-static int32_t byIndex(const std::vector<DefectivePixel>& list, int64_t index, DefectivePixel* out, const char* what)
-{
-    CHECK_ARG(out);
-    CHECK(index >= 0 && index < (int64_t)list.size(), OUT_OF_RANGE, std::string(what) + ": index " + std::to_string(index) + " is out of range");
-    *out = list[index];
-    return OK;
-}
-
 API int32_t DD_GetLeakyCount(int64_t* count) { CHECK_ARG(count); *count = (int64_t)leaky.size(); return OK; }
 API int32_t DD_GetHotNColdCount(int64_t* count) { CHECK_ARG(count); *count = (int64_t)hotNCold.size(); return OK; }
-API int32_t DD_GetLeakyByIndex(int64_t index, DefectivePixel* pixel) { return byIndex(leaky, index, pixel, "DD_GetLeakyByIndex"); }
-API int32_t DD_GetHotNColdByIndex(int64_t index, DefectivePixel* pixel) { return byIndex(hotNCold, index, pixel, "DD_GetHotNColdByIndex"); }
+API int32_t DD_GetLeakyByIndex(int64_t index, DefectivePixel* pixel) { return fromList(leaky, index, pixel, "DD_GetLeakyByIndex"); }
+API int32_t DD_GetHotNColdByIndex(int64_t index, DefectivePixel* pixel) { return fromList(hotNCold, index, pixel, "DD_GetHotNColdByIndex"); }
 
 API int32_t DD_Dispose(DefectDetection* d)
 {

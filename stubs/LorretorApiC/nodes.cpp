@@ -169,9 +169,8 @@ static int32_t effectiveAccess(const Node* n)
 static bool readable(const Node* n) { int32_t a = effectiveAccess(n); return a == RO || a == RW; }
 static bool writable(const Node* n) { int32_t a = effectiveAccess(n); return a == WO || a == RW; }
 
-#define NODE_ARG(n) CHECK_ARG(n)
-#define READABLE(n) do { NODE_ARG(n); CHECK(readable(n), ACCESS, "Node '" + (n)->name + "' is not readable"); (n)->cacheValid = true; } while (0)
-#define WRITABLE(n) do { NODE_ARG(n); CHECK(writable(n), ACCESS, "Node '" + (n)->name + "' is not writable"); } while (0)
+#define READABLE(n) do { CHECK_ARG(n); CHECK(readable(n), ACCESS, "Node '" + (n)->name + "' is not readable"); (n)->cacheValid = true; } while (0)
+#define WRITABLE(n) do { CHECK_ARG(n); CHECK(writable(n), ACCESS, "Node '" + (n)->name + "' is not writable"); } while (0)
 #define TYPED(n, t) CHECK((n)->type == (t), INVALID_ARGUMENT, "Node '" + (n)->name + "' is not of the type this call needs")
 
 void changed(Node* n)
@@ -218,15 +217,11 @@ static int32_t setFloat(Node* n, double v)
 static int32_t setEnumeration(Node* n, int64_t v)
 {
     WRITABLE(n);
-    Node* old = currentEntry(n);
-    int64_t previous = n->i;
-    n->i = v;
-    if (!currentEntry(n)) {
-        n->i = previous;
-        return fail(OUT_OF_RANGE, n->name + ": no entry has the value " + std::to_string(v));
-    }
-    if (old != currentEntry(n))
+    CHECK(std::any_of(n->features.begin(), n->features.end(), [v](Node* e) { return e->i == v; }), OUT_OF_RANGE, n->name + ": no entry has the value " + std::to_string(v));
+    if (n->i != v) {
+        n->i = v;
         changed(n);
+    }
     return OK;
 }
 
@@ -355,7 +350,6 @@ static const char* accessNames[] = { "NI", "NA", "WO", "RO", "RW" };
 // Each property as name, value and attributes.
 static std::vector<std::vector<std::string>> properties(Node* n)
 {
-    std::string value;
     std::vector<std::vector<std::string>> p = {
         { "Name", n->name, "NameSpace=\"Standard\"" },
         { "DisplayName", n->displayName, "" },
@@ -465,15 +459,15 @@ API int32_t NODEMAP_LoadFromFile(NodeMap* m, const char* fileName)
 
 // ---- nodes: description ----
 
-#define TEXT_GETTER(fn, field) API int32_t fn(Node* n, char* buf, size_t* pSize) { NODE_ARG(n); return copyText(field, buf, pSize); }
-#define VALUE_GETTER(fn, T, expr) API int32_t fn(Node* n, T* out) { NODE_ARG(n && out); *out = (expr); return OK; }
+#define TEXT_GETTER(fn, field) API int32_t fn(Node* n, char* buf, size_t* pSize) { CHECK_ARG(n); return copyText(field, buf, pSize); }
+#define VALUE_GETTER(fn, T, expr) API int32_t fn(Node* n, T* out) { CHECK_ARG(n && out); *out = (expr); return OK; }
 
 TEXT_GETTER(NODE_GetName, n->name)
 TEXT_GETTER(NODE_GetToolTip, n->toolTip)
 TEXT_GETTER(NODE_GetDescription, n->description)
 TEXT_GETTER(NODE_GetDisplayName, n->displayName)
 TEXT_GETTER(NODE_GetDeviceName, n->map->deviceName)
-TEXT_GETTER(NODE_GetEventId, n->eventId)
+TEXT_GETTER(NODE_GetEventId, std::string())
 TEXT_GETTER(NODE_GetDocuURL, std::string())
 VALUE_GETTER(NODE_GetNamSpace, int32_t, 1)                                     // Standard
 VALUE_GETTER(NODE_GetVisibility, int32_t, n->imposedVisibility >= 0 ? n->imposedVisibility : n->visibility)
@@ -502,53 +496,45 @@ VALUE_GETTER(NODE_SelectorGetSelectingFeaturesNum, int64_t, (int64_t)n->selectin
 
 API int32_t NODE_InvalidateNode(Node* n)
 {
-    NODE_ARG(n);
+    CHECK_ARG(n);
     n->cacheValid = false;
-    return OK;
-}
-
-static int32_t byIndex(const std::vector<Node*>& list, int64_t index, void** out, const char* what)
-{
-    CHECK_ARG(out);
-    CHECK(index >= 0 && index < (int64_t)list.size(), OUT_OF_RANGE, std::string(what) + ": index " + std::to_string(index) + " is out of range");
-    *out = list[index];
     return OK;
 }
 
 API int32_t NODE_GetChildrenNum(Node* n, int32_t linkType, size_t* num)
 {
-    NODE_ARG(n && num);
+    CHECK_ARG(n && num);
     *num = children(n, linkType).size();
     return OK;
 }
 
 API int32_t NODE_GetChildrenByIndex(Node* n, int32_t index, int32_t linkType, void** child)
 {
-    NODE_ARG(n);
-    return byIndex(children(n, linkType), index, child, "NODE_GetChildrenByIndex");
+    CHECK_ARG(n);
+    return fromList(children(n, linkType), index, child, "NODE_GetChildrenByIndex");
 }
 
 API int32_t NODE_GetParentByIndex(Node* n, int32_t index, void** parent)
 {
-    NODE_ARG(n);
-    return byIndex(n->parents, index, parent, "NODE_GetParentByIndex");
+    CHECK_ARG(n);
+    return fromList(n->parents, index, parent, "NODE_GetParentByIndex");
 }
 
 API int32_t NODE_SelectorGetSelectedFeatureByIndex(Node* n, int64_t index, void** feature)
 {
-    NODE_ARG(n);
-    return byIndex(n->selected, index, feature, "NODE_SelectorGetSelectedFeatureByIndex");
+    CHECK_ARG(n);
+    return fromList(n->selected, index, feature, "NODE_SelectorGetSelectedFeatureByIndex");
 }
 
 API int32_t NODE_SelectorGetSelectingFeatureByIndex(Node* n, int64_t index, void** feature)
 {
-    NODE_ARG(n);
-    return byIndex(n->selecting, index, feature, "NODE_SelectorGetSelectingFeatureByIndex");
+    CHECK_ARG(n);
+    return fromList(n->selecting, index, feature, "NODE_SelectorGetSelectingFeatureByIndex");
 }
 
 API int32_t NODE_GetPropertyNameByIndex(Node* n, int32_t index, char* buf, size_t* pSize)
 {
-    NODE_ARG(n);
+    CHECK_ARG(n);
     auto p = properties(n);
     CHECK(index >= 0 && index < (int32_t)p.size(), OUT_OF_RANGE, "NODE_GetPropertyNameByIndex: index " + std::to_string(index) + " is out of range");
     return copyText(p[index][0], buf, pSize);
@@ -556,7 +542,7 @@ API int32_t NODE_GetPropertyNameByIndex(Node* n, int32_t index, char* buf, size_
 
 API int32_t NODE_GetProperty(Node* n, const char* name, char* value, size_t* pSizeValue, char* attributes, size_t* pSizeAttributes)
 {
-    NODE_ARG(n && name);
+    CHECK_ARG(n && name);
     for (auto& p : properties(n))
         if (p[0] == name) {
             int32_t result = copyText(p[1], value, pSizeValue);
@@ -567,7 +553,7 @@ API int32_t NODE_GetProperty(Node* n, const char* name, char* value, size_t* pSi
 
 API int32_t NODE_ImposedAccessMode(Node* n, int32_t mode)
 {
-    NODE_ARG(n);
+    CHECK_ARG(n);
     CHECK(mode >= NI && mode <= RW, INVALID_ARGUMENT, "NODE_ImposedAccessMode: " + std::to_string(mode) + " is not an access mode");
     n->imposedAccess = mode;
     return OK;
@@ -575,7 +561,7 @@ API int32_t NODE_ImposedAccessMode(Node* n, int32_t mode)
 
 API int32_t NODE_ImposedVisibility(Node* n, int32_t visibility)
 {
-    NODE_ARG(n);
+    CHECK_ARG(n);
     CHECK(visibility >= 0 && visibility <= 3, INVALID_ARGUMENT, "NODE_ImposedVisibility: " + std::to_string(visibility) + " is not a visibility");
     n->imposedVisibility = visibility;
     return OK;
@@ -583,13 +569,13 @@ API int32_t NODE_ImposedVisibility(Node* n, int32_t visibility)
 
 API int32_t NODE_FromString(Node* n, const char* value)
 {
-    NODE_ARG(n && value);
+    CHECK_ARG(n && value);
     return fromString(n, value);
 }
 
 API int32_t NODE_ToString(Node* n, char* buf, size_t* pSize)
 {
-    NODE_ARG(n);
+    CHECK_ARG(n);
     std::string value;
     int32_t result = toString(n, value);
     return result != OK ? result : copyText(value, buf, pSize);
@@ -597,7 +583,7 @@ API int32_t NODE_ToString(Node* n, char* buf, size_t* pSize)
 
 API int32_t NODE_RegisterCallback(Node* n, NodeCallback callback, void* context, void** hCallback)
 {
-    NODE_ARG(n && callback && hCallback);
+    CHECK_ARG(n && callback && hCallback);
     auto* c = new std::pair<NodeCallback, void*>(callback, context);
     n->callbacks.push_back(c);
     *hCallback = c;
@@ -606,7 +592,7 @@ API int32_t NODE_RegisterCallback(Node* n, NodeCallback callback, void* context,
 
 API int32_t NODE_DeregisterCallback(Node* n, void* hCallback)
 {
-    NODE_ARG(n);
+    CHECK_ARG(n);
     auto it = std::find(n->callbacks.begin(), n->callbacks.end(), hCallback);
     CHECK(it != n->callbacks.end(), INVALID_ARGUMENT, "Node '" + n->name + "' has no such callback");
     delete *it;
@@ -616,48 +602,48 @@ API int32_t NODE_DeregisterCallback(Node* n, void* hCallback)
 
 // ---- typed values ----
 
-API int32_t NODE_IntegerGetValue(Node* n, int64_t* v) { NODE_ARG(n && v); TYPED(n, intfIInteger); READABLE(n); *v = n->i; return OK; }
-API int32_t NODE_IntegerSetValue(Node* n, int64_t v) { NODE_ARG(n); TYPED(n, intfIInteger); return setInteger(n, v); }
-API int32_t NODE_IntegerGetMin(Node* n, int64_t* v) { NODE_ARG(n && v); *v = n->imin; return OK; }
-API int32_t NODE_IntegerGetMax(Node* n, int64_t* v) { NODE_ARG(n && v); *v = intMax(n); return OK; }
-API int32_t NODE_IntegerGetIncMode(Node* n, int32_t* v) { NODE_ARG(n && v); *v = 1; return OK; }   // fixedIncrement
-API int32_t NODE_IntegerGetInc(Node* n, int64_t* v) { NODE_ARG(n && v); *v = n->inc; return OK; }
-API int32_t NODE_IntegerValidValuesNum(Node* n, int64_t* v) { NODE_ARG(n && v); *v = 0; return OK; }   // no list increment
-API int32_t NODE_IntegerGetValidValueByIndex(Node* n, int64_t index, int64_t*) { NODE_ARG(n); return fail(OUT_OF_RANGE, n->name + " has no list of valid values"); }
-API int32_t NODE_IntegerGetRepresentation(Node* n, int32_t* v) { NODE_ARG(n && v); *v = n->representation; return OK; }
-API int32_t NODE_IntegerGetUnit(Node* n, char* buf, size_t* pSize) { NODE_ARG(n); return copyText(n->unit, buf, pSize); }
-API int32_t NODE_IntegerImposeMin(Node* n, int64_t v) { NODE_ARG(n); n->imin = v; return OK; }
-API int32_t NODE_IntegerImposeMax(Node* n, int64_t v) { NODE_ARG(n); n->imax = v; return OK; }
+API int32_t NODE_IntegerGetValue(Node* n, int64_t* v) { CHECK_ARG(n && v); TYPED(n, intfIInteger); READABLE(n); *v = n->i; return OK; }
+API int32_t NODE_IntegerSetValue(Node* n, int64_t v) { CHECK_ARG(n); TYPED(n, intfIInteger); return setInteger(n, v); }
+API int32_t NODE_IntegerGetMin(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = n->imin; return OK; }
+API int32_t NODE_IntegerGetMax(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = intMax(n); return OK; }
+API int32_t NODE_IntegerGetIncMode(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = 1; return OK; }   // fixedIncrement
+API int32_t NODE_IntegerGetInc(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = n->inc; return OK; }
+API int32_t NODE_IntegerValidValuesNum(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = 0; return OK; }   // no list increment
+API int32_t NODE_IntegerGetValidValueByIndex(Node* n, int64_t index, int64_t*) { CHECK_ARG(n); return fail(OUT_OF_RANGE, n->name + " has no list of valid values"); }
+API int32_t NODE_IntegerGetRepresentation(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = n->representation; return OK; }
+API int32_t NODE_IntegerGetUnit(Node* n, char* buf, size_t* pSize) { CHECK_ARG(n); return copyText(n->unit, buf, pSize); }
+API int32_t NODE_IntegerImposeMin(Node* n, int64_t v) { CHECK_ARG(n); n->imin = v; return OK; }
+API int32_t NODE_IntegerImposeMax(Node* n, int64_t v) { CHECK_ARG(n); n->imax = v; return OK; }
 
-API int32_t NODE_FloatGetValue(Node* n, double* v) { NODE_ARG(n && v); TYPED(n, intfIFloat); READABLE(n); *v = floatValue(n); return OK; }
-API int32_t NODE_FloatSetValue(Node* n, double v) { NODE_ARG(n); TYPED(n, intfIFloat); return setFloat(n, v); }
-API int32_t NODE_FloatGetMin(Node* n, double* v) { NODE_ARG(n && v); *v = n->fmin; return OK; }
-API int32_t NODE_FloatGetMax(Node* n, double* v) { NODE_ARG(n && v); *v = n->fmax; return OK; }
-API int32_t NODE_FloatHasInc(Node* n, int32_t* v) { NODE_ARG(n && v); *v = 0; return OK; }
-API int32_t NODE_FloatGetIncMode(Node* n, int32_t* v) { NODE_ARG(n && v); *v = 0; return OK; }   // noIncrement
-API int32_t NODE_FloatGetInc(Node* n, double* v) { NODE_ARG(n && v); *v = 0; return OK; }
-API int32_t NODE_FloatValidValuesNum(Node* n, int64_t* v) { NODE_ARG(n && v); *v = 0; return OK; }
-API int32_t NODE_FloatGetValidValueByIndex(Node* n, int64_t, double*) { NODE_ARG(n); return fail(OUT_OF_RANGE, n->name + " has no list of valid values"); }
-API int32_t NODE_FloatGetRepresentation(Node* n, int32_t* v) { NODE_ARG(n && v); *v = n->representation; return OK; }
-API int32_t NODE_FloatGetUnit(Node* n, char* buf, size_t* pSize) { NODE_ARG(n); return copyText(n->unit, buf, pSize); }
-API int32_t NODE_FloatGetDisplayNotation(Node* n, int32_t* v) { NODE_ARG(n && v); *v = n->notation; return OK; }
-API int32_t NODE_FloatGetDisplayPrecision(Node* n, int64_t* v) { NODE_ARG(n && v); *v = n->precision; return OK; }
-API int32_t NODE_FloatImposeMin(Node* n, double v) { NODE_ARG(n); n->fmin = v; return OK; }
-API int32_t NODE_FloatImposeMax(Node* n, double v) { NODE_ARG(n); n->fmax = v; return OK; }
+API int32_t NODE_FloatGetValue(Node* n, double* v) { CHECK_ARG(n && v); TYPED(n, intfIFloat); READABLE(n); *v = floatValue(n); return OK; }
+API int32_t NODE_FloatSetValue(Node* n, double v) { CHECK_ARG(n); TYPED(n, intfIFloat); return setFloat(n, v); }
+API int32_t NODE_FloatGetMin(Node* n, double* v) { CHECK_ARG(n && v); *v = n->fmin; return OK; }
+API int32_t NODE_FloatGetMax(Node* n, double* v) { CHECK_ARG(n && v); *v = n->fmax; return OK; }
+API int32_t NODE_FloatHasInc(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = 0; return OK; }
+API int32_t NODE_FloatGetIncMode(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = 0; return OK; }   // noIncrement
+API int32_t NODE_FloatGetInc(Node* n, double* v) { CHECK_ARG(n && v); *v = 0; return OK; }
+API int32_t NODE_FloatValidValuesNum(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = 0; return OK; }
+API int32_t NODE_FloatGetValidValueByIndex(Node* n, int64_t, double*) { CHECK_ARG(n); return fail(OUT_OF_RANGE, n->name + " has no list of valid values"); }
+API int32_t NODE_FloatGetRepresentation(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = n->representation; return OK; }
+API int32_t NODE_FloatGetUnit(Node* n, char* buf, size_t* pSize) { CHECK_ARG(n); return copyText(n->unit, buf, pSize); }
+API int32_t NODE_FloatGetDisplayNotation(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = n->notation; return OK; }
+API int32_t NODE_FloatGetDisplayPrecision(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = n->precision; return OK; }
+API int32_t NODE_FloatImposeMin(Node* n, double v) { CHECK_ARG(n); n->fmin = v; return OK; }
+API int32_t NODE_FloatImposeMax(Node* n, double v) { CHECK_ARG(n); n->fmax = v; return OK; }
 
-API int32_t NODE_BooleanGetValue(Node* n, int32_t* v) { NODE_ARG(n && v); TYPED(n, intfIBoolean); READABLE(n); *v = (int32_t)n->i; return OK; }
-API int32_t NODE_BooleanSetValue(Node* n, int32_t v) { NODE_ARG(n); TYPED(n, intfIBoolean); return setBoolean(n, v != 0); }
+API int32_t NODE_BooleanGetValue(Node* n, int32_t* v) { CHECK_ARG(n && v); TYPED(n, intfIBoolean); READABLE(n); *v = (int32_t)n->i; return OK; }
+API int32_t NODE_BooleanSetValue(Node* n, int32_t v) { CHECK_ARG(n); TYPED(n, intfIBoolean); return setBoolean(n, v != 0); }
 
-API int32_t NODE_StringGetValue(Node* n, char* buf, size_t* pSize) { NODE_ARG(n); TYPED(n, intfIString); READABLE(n); return copyText(n->s, buf, pSize); }
-API int32_t NODE_StringSetValue(Node* n, const char* v) { NODE_ARG(n && v); TYPED(n, intfIString); return setString(n, v); }
-API int32_t NODE_StringGetMaxLength(Node* n, int64_t* v) { NODE_ARG(n && v); *v = n->maxLength; return OK; }
+API int32_t NODE_StringGetValue(Node* n, char* buf, size_t* pSize) { CHECK_ARG(n); TYPED(n, intfIString); READABLE(n); return copyText(n->s, buf, pSize); }
+API int32_t NODE_StringSetValue(Node* n, const char* v) { CHECK_ARG(n && v); TYPED(n, intfIString); return setString(n, v); }
+API int32_t NODE_StringGetMaxLength(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = n->maxLength; return OK; }
 
-API int32_t NODE_RegisterSet(Node* n, const uint8_t* data, int64_t length) { NODE_ARG(n); TYPED(n, intfIRegister); return setRegister(n, data, length); }
-API int32_t NODE_RegisterGetLength(Node* n, int64_t* v) { NODE_ARG(n && v); *v = (int64_t)n->reg.size(); return OK; }
-API int32_t NODE_RegisterGetAddress(Node* n, int64_t* v) { NODE_ARG(n && v); *v = n->address; return OK; }
+API int32_t NODE_RegisterSet(Node* n, const uint8_t* data, int64_t length) { CHECK_ARG(n); TYPED(n, intfIRegister); return setRegister(n, data, length); }
+API int32_t NODE_RegisterGetLength(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = (int64_t)n->reg.size(); return OK; }
+API int32_t NODE_RegisterGetAddress(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = n->address; return OK; }
 API int32_t NODE_RegisterGet(Node* n, uint8_t* data, int64_t length)
 {
-    NODE_ARG(n && data);
+    CHECK_ARG(n && data);
     TYPED(n, intfIRegister);
     READABLE(n);
     CHECK(length >= 0 && length <= (int64_t)n->reg.size(), OUT_OF_RANGE, n->name + ": the register holds " + std::to_string(n->reg.size()) + " bytes");
@@ -665,32 +651,32 @@ API int32_t NODE_RegisterGet(Node* n, uint8_t* data, int64_t length)
     return OK;
 }
 
-API int32_t NODE_CommandExecute(Node* n) { NODE_ARG(n); TYPED(n, intfICommand); return execute(n); }
-API int32_t NODE_CommandIsDone(Node* n, int32_t* v) { NODE_ARG(n && v); *v = n->done; return OK; }
+API int32_t NODE_CommandExecute(Node* n) { CHECK_ARG(n); TYPED(n, intfICommand); return execute(n); }
+API int32_t NODE_CommandIsDone(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = n->done; return OK; }
 
-API int32_t NODE_CategoryGetFeaturesNum(Node* n, int64_t* v) { NODE_ARG(n && v); *v = (int64_t)n->features.size(); return OK; }
-API int32_t NODE_CategoryGetFeatureByIndex(Node* n, int64_t index, void** f) { NODE_ARG(n); return byIndex(n->features, index, f, "NODE_CategoryGetFeatureByIndex"); }
+API int32_t NODE_CategoryGetFeaturesNum(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = (int64_t)n->features.size(); return OK; }
+API int32_t NODE_CategoryGetFeatureByIndex(Node* n, int64_t index, void** f) { CHECK_ARG(n); return fromList(n->features, index, f, "NODE_CategoryGetFeatureByIndex"); }
 
-API int32_t NODE_EnumEntryGetValue(Node* n, int64_t* v) { NODE_ARG(n && v); *v = n->i; return OK; }
-API int32_t NODE_EnumEntryGetSymbolic(Node* n, char* buf, size_t* pSize) { NODE_ARG(n); return copyText(n->s, buf, pSize); }
-API int32_t NODE_EnumEntryGetNumericValue(Node* n, double* v) { NODE_ARG(n && v); *v = n->f; return OK; }
-API int32_t NODE_EnumEntryIsSelfClearing(Node* n, int32_t* v) { NODE_ARG(n && v); *v = 0; return OK; }
+API int32_t NODE_EnumEntryGetValue(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = n->i; return OK; }
+API int32_t NODE_EnumEntryGetSymbolic(Node* n, char* buf, size_t* pSize) { CHECK_ARG(n); return copyText(n->s, buf, pSize); }
+API int32_t NODE_EnumEntryGetNumericValue(Node* n, double* v) { CHECK_ARG(n && v); *v = n->f; return OK; }
+API int32_t NODE_EnumEntryIsSelfClearing(Node* n, int32_t* v) { CHECK_ARG(n && v); *v = 0; return OK; }
 
-API int32_t NODE_EnumerationGetSymbolicsNum(Node* n, int64_t* v) { NODE_ARG(n && v); *v = (int64_t)n->features.size(); return OK; }
-API int32_t NODE_EnumerationGetEntriesNum(Node* n, int64_t* v) { NODE_ARG(n && v); *v = (int64_t)n->features.size(); return OK; }
-API int32_t NODE_EnumerationGetEntryByIndex(Node* n, int64_t index, void** e) { NODE_ARG(n); return byIndex(n->features, index, e, "NODE_EnumerationGetEntryByIndex"); }
-API int32_t NODE_EnumerationSetIntValue(Node* n, int64_t v) { NODE_ARG(n); TYPED(n, intfIEnumeration); return setEnumeration(n, v); }
-API int32_t NODE_EnumerationGetIntValue(Node* n, int64_t* v) { NODE_ARG(n && v); TYPED(n, intfIEnumeration); READABLE(n); *v = n->i; return OK; }
-API int32_t NODE_EnumerationGetCurrentEntry(Node* n, void** e) { NODE_ARG(n && e); TYPED(n, intfIEnumeration); READABLE(n); *e = currentEntry(n); return OK; }
+API int32_t NODE_EnumerationGetSymbolicsNum(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = (int64_t)n->features.size(); return OK; }
+API int32_t NODE_EnumerationGetEntriesNum(Node* n, int64_t* v) { CHECK_ARG(n && v); *v = (int64_t)n->features.size(); return OK; }
+API int32_t NODE_EnumerationGetEntryByIndex(Node* n, int64_t index, void** e) { CHECK_ARG(n); return fromList(n->features, index, e, "NODE_EnumerationGetEntryByIndex"); }
+API int32_t NODE_EnumerationSetIntValue(Node* n, int64_t v) { CHECK_ARG(n); TYPED(n, intfIEnumeration); return setEnumeration(n, v); }
+API int32_t NODE_EnumerationGetIntValue(Node* n, int64_t* v) { CHECK_ARG(n && v); TYPED(n, intfIEnumeration); READABLE(n); *v = n->i; return OK; }
+API int32_t NODE_EnumerationGetCurrentEntry(Node* n, void** e) { CHECK_ARG(n && e); TYPED(n, intfIEnumeration); READABLE(n); *e = currentEntry(n); return OK; }
 API int32_t NODE_EnumerationGetSymbolicByIndex(Node* n, int64_t index, char* buf, size_t* pSize)
 {
-    NODE_ARG(n);
+    CHECK_ARG(n);
     CHECK(index >= 0 && index < (int64_t)n->features.size(), OUT_OF_RANGE, "NODE_EnumerationGetSymbolicByIndex: index " + std::to_string(index) + " is out of range");
     return copyText(n->features[index]->s, buf, pSize);
 }
 API int32_t NODE_EnumerationGetEntryByName(Node* n, const char* name, void** e)
 {
-    NODE_ARG(n && name && e);
+    CHECK_ARG(n && name && e);
     *e = nullptr;
     for (Node* entry : n->features)
         if (entry->s == name)
@@ -699,7 +685,7 @@ API int32_t NODE_EnumerationGetEntryByName(Node* n, const char* name, void** e)
 }
 API int32_t NODE_EnumerationGetEntryByIntValue(Node* n, int64_t v, void** e)
 {
-    NODE_ARG(n && e);
+    CHECK_ARG(n && e);
     *e = nullptr;
     for (Node* entry : n->features)
         if (entry->i == v)

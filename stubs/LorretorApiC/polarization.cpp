@@ -146,22 +146,6 @@ static int32_t fromStokes(const StokesVectorsPtr* s, int what, uint32_t format, 
     return OK;
 }
 
-// The raw image's Stokes vectors, through the same steps as the public calls.
-static int32_t instant(const Image* raw, int32_t algorithm, int what, void** out)
-{
-    int32_t result = checkRaw(raw, algorithm, false);
-    if (result != OK)
-        return result;
-    CHECK_ARG(out);
-    PolarComponentsPtr c = components(raw, algorithm);
-    StokesVectorsPtr s {};
-    stokes(&c, S0, &s.S0), stokes(&c, S1, &s.S1), stokes(&c, S2, &s.S2);
-    fromStokes(&s, what, Float32, (Image**)out);
-    dispose(c);
-    delete s.S0, delete s.S1, delete s.S2;
-    return OK;
-}
-
 API int32_t ExtractPolarComponent(Image* raw, int32_t angle, int32_t algorithm, void** out)
 {
     int32_t result = checkRaw(raw, algorithm, false);
@@ -249,6 +233,22 @@ API int32_t ComputePolarQuadrantsImage(Image* raw, void** out)
     }
     dispose(c);
     *out = quadrants;
+    return OK;
+}
+
+// The raw image's Stokes vectors, through the same steps as the public calls.
+static int32_t instant(const Image* raw, int32_t algorithm, int what, void** out)
+{
+    int32_t result = checkRaw(raw, algorithm, false);
+    if (result != OK)
+        return result;
+    CHECK_ARG(out);
+    PolarComponentsPtr c = components(raw, algorithm);
+    StokesVectorsPtr s {};
+    ComputeAllStokes(&c, &s);
+    fromStokes(&s, what, Float32, (Image**)out);
+    dispose(c);
+    delete s.S0, delete s.S1, delete s.S2;
     return OK;
 }
 

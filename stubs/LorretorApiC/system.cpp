@@ -103,15 +103,6 @@ static void enumerateDevices(const std::vector<int>& interfaces)
                 lastDevices.push_back(deviceInfo(d));
 }
 
-// Reads one entry of the latest list that an enumeration stored.
-template <typename T> static int32_t fromList(const std::vector<T>& list, int64_t index, T* out, const char* what)
-{
-    CHECK_ARG(out);
-    CHECK(index >= 0 && index < (int64_t)list.size(), OUT_OF_RANGE, std::string(what) + ": index " + std::to_string(index) + " is out of range");
-    *out = list[index];
-    return OK;
-}
-
 API int32_t SYS_Initialize()
 {
     initCount++;
