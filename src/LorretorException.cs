@@ -75,10 +75,10 @@ namespace Lorretor
 		{
 			if (error != LorretorError.LorretorErrorSuccess)
 			{
-				// The size passed to the native message call is Int32.MaxValue, which is larger
-				// than the 1024-character buffer.
-				IntPtr pSize = (IntPtr)Int32.MaxValue;
+				// The size passed to the native message call is the 1024-character buffer's
+				// capacity.
 				System.Text.StringBuilder sb = new System.Text.StringBuilder(1024);
+				IntPtr pSize = (IntPtr)sb.Capacity;
 				ERR_GetLastErrorMessage(sb, ref pSize);
 
 				// Every native failure is also written to the console before the exception is

@@ -38,10 +38,10 @@ namespace Lorretor {
 
     public static string AddressToString(uint address)
     {
-      // Size passed by reference as a pointer-sized value starting at -1; the StringBuilder is
-      // created with its default capacity and no size from this call is used to grow it.
-      IntPtr retSize = (IntPtr)(-1);
-      StringBuilder S = new StringBuilder();
+      // Size passed by reference as a pointer-sized value holding the builder's capacity, which
+      // is room enough for any address or status name; no size from this call is used to grow it.
+      StringBuilder S = new StringBuilder(64);
+      IntPtr retSize = (IntPtr)S.Capacity;
       ErrorHandling.ManageError(STR_AddressToString(address, S, ref retSize));
       // Only the characters the native call wrote into the builder are returned; retSize is never
       // read after the call.
@@ -50,16 +50,16 @@ namespace Lorretor {
 
     public static string MacAddressToString(ulong address)
     {
-      IntPtr retSize = (IntPtr)(-1);
-      StringBuilder S = new StringBuilder();
+      StringBuilder S = new StringBuilder(64);
+      IntPtr retSize = (IntPtr)S.Capacity;
       ErrorHandling.ManageError(STR_MacAddressToString(address, S, ref retSize));
       return S.ToString();
     }
 
     public static string AccessStatusToString(DeviceAccessStatus status)
     {
-      IntPtr retSize = (IntPtr)(-1);
-      StringBuilder S = new StringBuilder();
+      StringBuilder S = new StringBuilder(64);
+      IntPtr retSize = (IntPtr)S.Capacity;
       ErrorHandling.ManageError(STR_AccessStatusToString(status, S, ref retSize));
       return S.ToString();
     }

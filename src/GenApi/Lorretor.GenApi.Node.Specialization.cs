@@ -183,7 +183,7 @@ namespace Lorretor.GenApi
     {
 
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
-        private static extern LorretorError NODE_IntegerGetValue(IntPtr hNode, ref IntPtr pValue);
+        private static extern LorretorError NODE_IntegerGetValue(IntPtr hNode, ref Int64 pValue);
         
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
         private static extern LorretorError NODE_IntegerSetValue(IntPtr hNode, Int64 value);
@@ -216,11 +216,9 @@ namespace Lorretor.GenApi
 
         public Int64 Value {
             get {
-                // A 64-bit process keeps the full range here, while a 32-bit one holds only 32
-                // bits.
-                IntPtr value = IntPtr.Zero;
+                Int64 value = 0;
                 ErrorHandling.ManageError(NODE_IntegerGetValue(_handle, ref value));
-                return value.ToInt64();
+                return value;
             }
 
             set {

@@ -26,14 +26,10 @@ namespace Lorretor.GenApi
 
             for(long i = 0; i < numofSymbolics; i++)
             {
-                // The size passed in is int.MaxValue while the builder holds 512 characters, so
-                // the native side is told far more room than the buffer actually has.
-                IntPtr size = (IntPtr)int.MaxValue;
-                // A fresh 512-character builder per index keeps one name from leaking into the
-                // next.
-                StringBuilder stringBuilder = new StringBuilder(512);
-                ErrorHandling.ManageError(NODE_EnumerationGetSymbolicByIndex(_handle, i, stringBuilder, ref size));
-                results.Add(stringBuilder.ToString());
+                // GetString tells the native side the builder's real capacity and grows it until
+                // the whole name fits; a fresh builder per index keeps one name from leaking into
+                // the next.
+                results.Add(StringUtils.GetString(_handle, (IntPtr hNode, StringBuilder stringBuilder, ref IntPtr size) => NODE_EnumerationGetSymbolicByIndex(hNode, i, stringBuilder, ref size)));
             }
 
             return results;
