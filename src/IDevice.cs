@@ -162,20 +162,27 @@ namespace Lorretor
 					return;
 				}
 				// The device is passed as a GCHandle context so the static callback can find this
-				// instance; each add allocates a new handle that is never freed here.
-				IntPtr pContext = System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(this));
+				// instance; the handle of the registration it replaces is freed once it is made.
+				System.Runtime.InteropServices.GCHandle previous = deviceEventContext;
+				deviceEventContext = System.Runtime.InteropServices.GCHandle.Alloc(this);
+				IntPtr pContext = System.Runtime.InteropServices.GCHandle.ToIntPtr(deviceEventContext);
 				// Stored before registering so that an event fired during registration already
 				// finds the handler.
 				deviceEvent = value;
 				ErrorHandling.ManageError(DEV_RegisterEventCallback(_handle, deviceEventCallback, pContext));
+				if (previous.IsAllocated)
+					previous.Free();
 			}
 			remove
 			{
 				deviceEvent = null;
 				ErrorHandling.ManageError(DEV_DeregisterEventCallback(_handle));
+				if (deviceEventContext.IsAllocated)
+					deviceEventContext.Free();
 			}
 		}
 		private DeviceEventHandler? deviceEvent;
+		private System.Runtime.InteropServices.GCHandle deviceEventContext;
 
 		public UInt64 TimestampFrequency
 		{
@@ -218,6 +225,8 @@ namespace Lorretor
 		{
 			ErrorHandling.ManageError(DEV_Dispose(_handle));
 			_handle = IntPtr.Zero;
+			if (deviceEventContext.IsAllocated)
+				deviceEventContext.Free();
 		}
 	}
 }

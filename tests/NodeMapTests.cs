@@ -193,6 +193,17 @@ namespace Lorretor.Tests
 			Assert.Equal("DeviceTemperature", changes.Last());
 			Assert.NotEqual(before, ((IFloat)temperature).Value);
 			temperature.NodeChanged -= handler;
+
+			int otherCalls = 0;
+			NodeChangedEventHandler other = sender => otherCalls++;
+			width.NodeChanged += handler;
+			width.NodeChanged += other;
+			int count = changes.Count;
+			((IInteger)width).Value = 112;
+			Assert.Equal(count + 1, changes.Count);
+			Assert.Equal(1, otherCalls);
+			width.NodeChanged -= handler;
+			width.NodeChanged -= other;
 		}
 
 		[Fact]

@@ -108,15 +108,15 @@ namespace Lorretor.GenApi
         protected IntPtr _handle;
         protected NodeFactory _factory;
         /// <summary>
-        /// Raised by NodeChangedDirector when the native library reports a change.
-        /// </summary>
-        protected event NodeChangedEventHandler _nodeChanged;
-
-        /// <summary>
         /// Keyed by handler so remove can find the native callback handle to deregister; adding the
         /// same handler twice throws because Dictionary.Add rejects duplicate keys.
         /// </summary>
         private Dictionary<NodeChangedEventHandler, IntPtr> _myCallbacks = new Dictionary<NodeChangedEventHandler, IntPtr>();
+
+        /// <summary>
+        /// The context handle of each handler's registration, freed when the handler is removed.
+        /// </summary>
+        private Dictionary<NodeChangedEventHandler, GCHandle> _myContexts = new Dictionary<NodeChangedEventHandler, GCHandle>();
 
         /// <summary>
         /// Held in a static field so the delegate handed to native code stays reachable.
@@ -271,7 +271,7 @@ namespace Lorretor.GenApi
 
         /// <summary>
         /// Each handler gets its own native registration and its own context handle pointing at
-        /// this node.
+        /// this node and that handler.
         /// </summary>
         public event NodeChangedEventHandler NodeChanged
         {
@@ -280,15 +280,15 @@ namespace Lorretor.GenApi
                 if (value == null)
                     return;
 
-                // GCHandle.Alloc keeps this node reachable for the native callback; remove never
-                // frees this handle, so it stays allocated.
-                IntPtr pContext = GCHandle.ToIntPtr(GCHandle.Alloc(this));
+                // GCHandle.Alloc keeps this node and the handler reachable for the native callback
+                // until remove frees it.
+                GCHandle context = GCHandle.Alloc(Tuple.Create(this, value));
+                IntPtr pContext = GCHandle.ToIntPtr(context);
                 IntPtr NodeCallbackHandle = IntPtr.Zero;
                 ErrorHandling.ManageError(NODE_RegisterCallback(_handle, nodeChangedCallback, pContext, ref NodeCallbackHandle));
-                // Recorded before the handler is added so remove can look up the native callback
-                // handle.
+                // Recorded so remove can look up the native callback handle and free the context.
                 _myCallbacks.Add(value, NodeCallbackHandle);
-                _nodeChanged += value;
+                _myContexts.Add(value, context);
             }
             remove
             {
@@ -299,7 +299,8 @@ namespace Lorretor.GenApi
                 // dictionary lookup.
                 ErrorHandling.ManageError(NODE_DeregisterCallback(_handle, _myCallbacks[value]));
                 _myCallbacks.Remove(value);
-                _nodeChanged -= value;
+                _myContexts[value].Free();
+                _myContexts.Remove(value);
             }
         }
 
@@ -579,17 +580,18 @@ namespace Lorretor.GenApi
         }
 
         /// <summary>
-        /// Static so it can serve as the native callback for every node; the node is recovered from
-        /// the context pointer that registration created with GCHandle.
+        /// Static so it can serve as the native callback for every node; the node and the handler
+        /// of this registration are recovered from the context pointer that registration created
+        /// with GCHandle.
         /// </summary>
         static void NodeChangedDirector(IntPtr hNode, IntPtr pContext)
         {
             GCHandle gcHandle = GCHandle.FromIntPtr(pContext);
-            // The as-cast and null check make a context that does not point to a Node a silent
-            // no-op.
-            Node node = gcHandle.Target as Node;
-            if (node != null)
-                node._nodeChanged?.Invoke(node);
+            // The as-cast and null check make a context that does not point to a registration a
+            // silent no-op.
+            Tuple<Node, NodeChangedEventHandler> registration = gcHandle.Target as Tuple<Node, NodeChangedEventHandler>;
+            if (registration != null)
+                registration.Item2(registration.Item1);
         }
     }
 }
