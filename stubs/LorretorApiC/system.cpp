@@ -5,7 +5,6 @@
 #include "common.h"
 #include <atomic>
 #include <chrono>
-#include <climits>
 #include <cstdio>
 #include <cstring>
 #include <mutex>
@@ -22,9 +21,8 @@ int32_t copyText(const std::string& text, char* buf, size_t* pSize)
 {
     CHECK(pSize, INVALID_ARGUMENT, "Null size pointer");
     size_t capacity = *pSize;
-    bool unbounded = capacity == (size_t)-1 || capacity == (size_t)INT_MAX;
-    size_t n = unbounded ? text.size() : (capacity == 0 ? 0 : std::min(text.size(), capacity - 1));
-    if (buf && (unbounded || capacity > 0)) {
+    size_t n = capacity == 0 ? 0 : std::min(text.size(), capacity - 1);
+    if (buf && capacity > 0) {
         memcpy(buf, text.data(), n);
         buf[n] = 0;
     }
