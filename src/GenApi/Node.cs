@@ -108,15 +108,11 @@ namespace Lorretor.GenApi
         protected IntPtr _handle;
         protected NodeFactory _factory;
         /// <summary>
-        /// Keyed by handler so remove can find the native callback handle to deregister; adding the
-        /// same handler twice throws because Dictionary.Add rejects duplicate keys.
+        /// Keyed by handler so remove can find the native callback handle to deregister and the
+        /// context handle to free; adding the same handler twice throws because Dictionary.Add
+        /// rejects duplicate keys.
         /// </summary>
-        private Dictionary<NodeChangedEventHandler, IntPtr> _myCallbacks = new Dictionary<NodeChangedEventHandler, IntPtr>();
-
-        /// <summary>
-        /// The context handle of each handler's registration, freed when the handler is removed.
-        /// </summary>
-        private Dictionary<NodeChangedEventHandler, GCHandle> _myContexts = new Dictionary<NodeChangedEventHandler, GCHandle>();
+        private Dictionary<NodeChangedEventHandler, (IntPtr, GCHandle)> _myCallbacks = new Dictionary<NodeChangedEventHandler, (IntPtr, GCHandle)>();
 
         /// <summary>
         /// Held in a static field so the delegate handed to native code stays reachable.
@@ -287,8 +283,7 @@ namespace Lorretor.GenApi
                 IntPtr NodeCallbackHandle = IntPtr.Zero;
                 ErrorHandling.ManageError(NODE_RegisterCallback(_handle, nodeChangedCallback, pContext, ref NodeCallbackHandle));
                 // Recorded so remove can look up the native callback handle and free the context.
-                _myCallbacks.Add(value, NodeCallbackHandle);
-                _myContexts.Add(value, context);
+                _myCallbacks.Add(value, (NodeCallbackHandle, context));
             }
             remove
             {
@@ -297,10 +292,10 @@ namespace Lorretor.GenApi
 
                 // Removing a handler that was never added throws KeyNotFoundException from the
                 // dictionary lookup.
-                ErrorHandling.ManageError(NODE_DeregisterCallback(_handle, _myCallbacks[value]));
+                (IntPtr callbackHandle, GCHandle context) = _myCallbacks[value];
+                ErrorHandling.ManageError(NODE_DeregisterCallback(_handle, callbackHandle));
                 _myCallbacks.Remove(value);
-                _myContexts[value].Free();
-                _myContexts.Remove(value);
+                context.Free();
             }
         }
 
