@@ -130,7 +130,6 @@ namespace Lorretor
         _UndefinedCachingMode = 3
     }
 
-#pragma warning disable CS0649
     /// <summary>
     /// Shared constants for every DllImport and native string read.
     /// </summary>
@@ -284,6 +283,5 @@ namespace Lorretor
         /// </summary>
         Bilinear
     }
-#pragma warning restore CS0649
 
 }

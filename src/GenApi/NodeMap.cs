@@ -6,13 +6,11 @@ using System.Text;
 
 namespace Lorretor.GenApi
 {
-    #pragma warning disable CS0649
     /// <summary>
     /// Wraps a native node map handle and turns each returned node handle into a typed node through
     /// the factory.
     /// </summary>
     internal class NodeMap : INodeMap
-    #pragma warning restore CS0649
     {
         /// <summary>
         /// Native handle passed in by the creator; this class never releases it.

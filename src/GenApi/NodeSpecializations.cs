@@ -7,13 +7,11 @@ using System.Text;
 
 namespace Lorretor.GenApi
 {
-    #pragma warning disable CS0649
     /// <summary>
     /// Float feature node; each getter starts from a placeholder that is returned only if the
     /// native call leaves it untouched and reports success.
     /// </summary>
     internal class NodeFloat : Node, IFloat
-    #pragma warning restore CS0649
     {
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
         private static extern LorretorError NODE_FloatGetValue(IntPtr hNode, ref double pValue);
@@ -174,12 +172,10 @@ namespace Lorretor.GenApi
         }
     }
 
-    #pragma warning disable CS0649
     /// <summary>
     /// Integer feature node, mirroring the float node with Int64 limits.
     /// </summary>
     internal class NodeInteger : Node, IInteger
-    #pragma warning restore CS0649
     {
 
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
@@ -300,12 +296,10 @@ namespace Lorretor.GenApi
         }
     }
 
-    #pragma warning disable CS0649
     /// <summary>
     /// Register node exposing raw bytes, their length and their address.
     /// </summary>
     internal class NodeRegister : Node, IRegister
-    #pragma warning restore CS0649
     {
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
         private static extern LorretorError NODE_RegisterSet(IntPtr hNode, byte[] data, Int64 length);
@@ -357,13 +351,11 @@ namespace Lorretor.GenApi
         }
     }
 
-    #pragma warning disable CS0649
     /// <summary>
     /// String feature node; values longer than MaxLength are left for the native setter to accept
     /// or reject.
     /// </summary>
     internal class NodeString : Node, IString
-    #pragma warning restore CS0649
     {
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
         private static extern LorretorError NODE_StringGetValue(IntPtr hNode, StringBuilder name, ref IntPtr pSize);
