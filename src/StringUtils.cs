@@ -21,7 +21,7 @@ namespace Lorretor
 			do
 			{
 				mult++;
-				size = mult * 100;
+				size = mult * LorretorConst.LORRETOR_STRING_BASE_SIZE;
 				pSize = (IntPtr)size;
 
 				sb.Capacity = size;

@@ -370,7 +370,7 @@ namespace Lorretor.GenApi
             do
             {
                 i++;
-                tamaño = (100 * i);
+                tamaño = LorretorConst.LORRETOR_STRING_BASE_SIZE * i;
                 numCaracteres = (IntPtr)tamaño;
                 numCaracteresAtributos = (IntPtr)tamaño;
                 // Setting the capacity on an existing builder keeps its contents; the native call
