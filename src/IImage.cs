@@ -316,12 +316,7 @@ namespace Lorretor
 		{
 			IntPtr clone = IntPtr.Zero;
 			ErrorHandling.ManageError(IMG_Convert(_handle, dest_format, ref clone));
-			// Both branches pass on the same factory value, null included.
-			if (_nodeFactory != null)
-				return new LorretorImage(clone, _nodeFactory);
-			else
-				return new LorretorImage(clone, null);
-
+			return new LorretorImage(clone, _nodeFactory);
 		}
 
 		#region IDispose
@@ -340,11 +335,7 @@ namespace Lorretor
 		{
 			IntPtr clone = IntPtr.Zero;
 			ErrorHandling.ManageError(IMG_Clone(_handle, ref clone));
-
-			if (_nodeFactory != null)
-				return new LorretorImage(clone, _nodeFactory);
-			else
-				return new LorretorImage(clone, null);
+			return new LorretorImage(clone, _nodeFactory);
 		}
 
 		#endregion

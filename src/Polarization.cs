@@ -160,10 +160,7 @@ namespace Lorretor {
     // Output PfncFormat: Float32 in Radians.
     public static IImage ComputeAoLP(StokesVectors stokesVectors){
       
-      // This initial value is replaced on the next line, so only the conversion result reaches the
-      // native call.
-      StokesVectorsPtr stokesVectorPtr = new StokesVectorsPtr();
-      stokesVectorPtr = ToStokesVectorsPtr(stokesVectors);
+      StokesVectorsPtr stokesVectorPtr = ToStokesVectorsPtr(stokesVectors);
 
       IntPtr hImage = IntPtr.Zero;
       ErrorHandling.ManageError(ComputeAoLP(ref stokesVectorPtr, ref hImage));
@@ -176,8 +173,7 @@ namespace Lorretor {
     // Result image Float32: From 0 (no polarization) to 1 (total polarization in all pixels).
     public static IImage ComputeDoLP(StokesVectors stokesVectors){
       
-      StokesVectorsPtr stokesVectorPtr = new StokesVectorsPtr();
-      stokesVectorPtr = ToStokesVectorsPtr(stokesVectors);
+      StokesVectorsPtr stokesVectorPtr = ToStokesVectorsPtr(stokesVectors);
 
       IntPtr hImage = IntPtr.Zero;
       ErrorHandling.ManageError(ComputeDoLP(ref stokesVectorPtr, ref hImage));
@@ -188,8 +184,7 @@ namespace Lorretor {
     //  Mono32 
     public static IImage ComputeIntensity(StokesVectors stokesVectors, PfncFormat rawImagePixelFormat){
 
-      StokesVectorsPtr stokesVectorPtr = new StokesVectorsPtr();
-      stokesVectorPtr = ToStokesVectorsPtr(stokesVectors);
+      StokesVectorsPtr stokesVectorPtr = ToStokesVectorsPtr(stokesVectors);
 
       IntPtr hImage = IntPtr.Zero;
       // The raw image's pixel format goes to the native library along with the Stokes vectors,
