@@ -55,7 +55,7 @@ namespace Lorretor
 		private static extern LorretorError DD_GetHotNColdCount(ref Int64 hotNColdCount);
 
 		[System.Runtime.InteropServices.DllImport("libLorretorApiC.so", EntryPoint = "DD_GetHotNColdByIndex")]
-		private static extern LorretorError DD_GetHotNColdByIndex(Int64 index, ref DefectivePixel defectivePixels);
+		private static extern LorretorError DD_GetHotNColdByIndex(Int64 index, ref DefectivePixel defectivePixel);
 
 		//IDispose
 		[System.Runtime.InteropServices.DllImport("libLorretorApiC.so", EntryPoint = "DD_Dispose")]

@@ -107,7 +107,7 @@ namespace Lorretor
 		private static extern LorretorError IMG_Clone(IntPtr hImage, ref IntPtr hImageClone);
 
 		[System.Runtime.InteropServices.DllImport("libLorretorApiC.so", EntryPoint = "IMG_Convert")]
-		private static extern LorretorError IMG_Convert(IntPtr hImage, PfncFormat format, ref IntPtr hImageClone);
+		private static extern LorretorError IMG_Convert(IntPtr hImage, PfncFormat format, ref IntPtr hImageConverted);
 
 		// IDisposable
 		[System.Runtime.InteropServices.DllImport("libLorretorApiC.so", EntryPoint = "IMG_Dispose")]
@@ -314,9 +314,9 @@ namespace Lorretor
 		/// </summary>
 		public IImage Coverter(PfncFormat dest_format)
 		{
-			IntPtr clone = IntPtr.Zero;
-			ErrorHandling.ManageError(IMG_Convert(_handle, dest_format, ref clone));
-			return new LorretorImage(clone, _nodeFactory);
+			IntPtr converted = IntPtr.Zero;
+			ErrorHandling.ManageError(IMG_Convert(_handle, dest_format, ref converted));
+			return new LorretorImage(converted, _nodeFactory);
 		}
 
 		#region IDispose

@@ -69,7 +69,7 @@ namespace Lorretor
 	{
 
 		[System.Runtime.InteropServices.DllImport("libLorretorApiC.so", EntryPoint = "ERR_GetLastErrorMessage")]
-		private static extern void ERR_GetLastErrorMessage(System.Text.StringBuilder name, ref IntPtr pSize);
+		private static extern void ERR_GetLastErrorMessage(System.Text.StringBuilder message, ref IntPtr pSize);
 
 		internal static void ManageError(LorretorError error)
 		{

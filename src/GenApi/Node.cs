@@ -26,9 +26,9 @@ namespace Lorretor.GenApi
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
         private static extern LorretorError NODE_GetCachingMode(IntPtr hNode, ref CachingMode cachingMode);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
-        private static extern LorretorError NODE_GetPollingTime(IntPtr hNode, ref long nameSpace);
+        private static extern LorretorError NODE_GetPollingTime(IntPtr hNode, ref long pollingTime);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
-        private static extern LorretorError NODE_GetToolTip(IntPtr hNode, StringBuilder name, ref IntPtr pSize);
+        private static extern LorretorError NODE_GetToolTip(IntPtr hNode, StringBuilder toolTip, ref IntPtr pSize);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
         private static extern LorretorError NODE_GetDescription(IntPtr hNode, StringBuilder description, ref IntPtr pSize);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
@@ -74,7 +74,7 @@ namespace Lorretor.GenApi
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
         private static extern LorretorError NODE_GetAccessMode(IntPtr hNode, ref AccessMode accessMode);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
-        private static extern LorretorError NODE_FromString(IntPtr hNode, string eventId);
+        private static extern LorretorError NODE_FromString(IntPtr hNode, string value);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
         private static extern LorretorError NODE_ToString(IntPtr hNode, StringBuilder value, ref IntPtr pSize);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
@@ -95,7 +95,7 @@ namespace Lorretor.GenApi
         private static extern LorretorError NODE_DeregisterCallback(IntPtr hNode, IntPtr hNodeCallback);
 
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
-        private static extern LorretorError NODE_SelectorIsSelector(IntPtr node, ref bool isSelecting);
+        private static extern LorretorError NODE_SelectorIsSelector(IntPtr hNode, ref bool isSelector);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
         private static extern LorretorError NODE_SelectorGetSelectedFeaturesNum(IntPtr hNode, ref long numofSelected);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]

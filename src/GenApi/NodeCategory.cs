@@ -16,23 +16,23 @@ namespace Lorretor.GenApi
         public List<INode> GetFeatures()
         {
             List<INode> result = new List<INode>();
-            long valueOfPointerSize = 0;
-            ErrorHandling.ManageError(NODE_CategoryGetFeaturesNum(_handle, ref valueOfPointerSize));
-            IntPtr validValue = IntPtr.Zero;
+            long numOfFeatures = 0;
+            ErrorHandling.ManageError(NODE_CategoryGetFeaturesNum(_handle, ref numOfFeatures));
+            IntPtr feature = IntPtr.Zero;
             // A count of zero or less gives an empty list; each index is fetched one at a time, so
             // the count and the entries come from separate native calls.
-            for (long i = 0; i < valueOfPointerSize; i++)
+            for (long i = 0; i < numOfFeatures; i++)
             {
-                ErrorHandling.ManageError(NODE_CategoryGetFeatureByIndex(_handle, i, ref validValue));
+                ErrorHandling.ManageError(NODE_CategoryGetFeatureByIndex(_handle, i, ref feature));
                 // The factory decides the concrete node type for each returned handle.
-                result.Add(_factory.Node(validValue));
+                result.Add(_factory.Node(feature));
             }
             return result;
         }
 
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
-        private static extern LorretorError NODE_CategoryGetFeaturesNum(IntPtr hNode, ref long numOfValidValues);
+        private static extern LorretorError NODE_CategoryGetFeaturesNum(IntPtr hNode, ref long numOfFeatures);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
-        private static extern LorretorError NODE_CategoryGetFeatureByIndex(IntPtr hNode, long index, ref IntPtr validValue);
+        private static extern LorretorError NODE_CategoryGetFeatureByIndex(IntPtr hNode, long index, ref IntPtr phFeature);
     }
 }

@@ -60,7 +60,7 @@ namespace Lorretor.GenApi
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
         private static extern LorretorError NODE_EnumEntryGetSymbolic(IntPtr hNode, StringBuilder symbolic, ref IntPtr pSize);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
-        private static extern LorretorError NODE_EnumEntryGetNumericValue(IntPtr hNode, ref double numOfValidValues);
+        private static extern LorretorError NODE_EnumEntryGetNumericValue(IntPtr hNode, ref double numericValue);
         [DllImport("LorretorApiC", CharSet = CharSet.Ansi)]
         private static extern LorretorError NODE_EnumEntryIsSelfClearing(IntPtr hNode, ref bool isSelfClearing);
     }

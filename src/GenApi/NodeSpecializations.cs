@@ -358,13 +358,13 @@ namespace Lorretor.GenApi
     internal class NodeString : Node, IString
     {
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
-        private static extern LorretorError NODE_StringGetValue(IntPtr hNode, StringBuilder name, ref IntPtr pSize);
+        private static extern LorretorError NODE_StringGetValue(IntPtr hNode, StringBuilder value, ref IntPtr pSize);
         
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
         private static extern LorretorError NODE_StringSetValue(IntPtr hNode, string value);
         
         [DllImport(LorretorConst.LORRETOR_API_C_DLL, CallingConvention = CallingConvention.Cdecl)]
-        private static extern LorretorError NODE_StringGetMaxLength(IntPtr hNode, ref Int64 maxLengh);
+        private static extern LorretorError NODE_StringGetMaxLength(IntPtr hNode, ref Int64 maxLength);
 
         public string Value {
             get {
