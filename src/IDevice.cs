@@ -181,7 +181,7 @@ namespace Lorretor
 					deviceEventContext.Free();
 			}
 		}
-		private DeviceEventHandler? deviceEvent;
+		private DeviceEventHandler deviceEvent;
 		private System.Runtime.InteropServices.GCHandle deviceEventContext;
 
 		public UInt64 TimestampFrequency
