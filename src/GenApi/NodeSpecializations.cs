@@ -328,8 +328,7 @@ namespace Lorretor.GenApi
         {
             // The byte count sent is the list size, so the caller sets the write length through
             // the list contents.
-            Int64 length = value.Count;
-            ErrorHandling.ManageError(NODE_RegisterSet(_handle, value.ToArray(), length));
+            ErrorHandling.ManageError(NODE_RegisterSet(_handle, value.ToArray(), value.Count));
         }
 
         public Int64 Length
