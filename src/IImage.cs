@@ -2,6 +2,10 @@ using System;
 
 namespace Lorretor
 {
+	/// <summary>
+	/// One frame as a native image handle; every property reads from the native side on each
+	/// access, so there is no caching.
+	/// </summary>
 	public interface IImage : IDisposable, ICloneable
 	{
 		IntPtr Handle { get; }
